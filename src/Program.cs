@@ -1,5 +1,4 @@
 using System;
-using HiveMQtt.MQTT5.ReasonCodes;
 using HiveMQtt.MQTT5.Types;
 using HiveMQtt.Client.Options;
 using HiveMQtt.Client;
