@@ -37,31 +37,31 @@ public class MQTTClient
         var _keys = new List<string>();
         try
         {
-            await client.SubscribeAsync(topic);
+            var received = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
             EventHandler<OnMessageReceivedEventArgs>? handler = null;
             // The handler removes itself after the first message, so only one payload's keys are
             // ever captured.
-            handler = async (s, e) =>
+            handler = (s, e) =>
             {
-                var payload = System.Text.Encoding.UTF8.GetString(e.PublishMessage.Payload);
-                var jsonObject = JsonConvert.DeserializeObject<Dictionary<string, object>>(payload);
-
-                var keys = jsonObject?.Keys.ToList();
-
-                if (keys != null && keys.Any())
-                {
-                    _keys = keys;
-                }
-                else
-                {
-                    Console.WriteLine("No keys found in the payload.");
-                }
-
                 client.OnMessageReceived -= handler;
+                received.TrySetResult(e.PublishMessage.Payload!);
             };
             client.OnMessageReceived += handler;
-            // This returns before any message arrives, so the caller gets the list as it was at
-            // this point, normally empty.
+            await client.SubscribeAsync(topic);
+
+            var payload = System.Text.Encoding.UTF8.GetString(await received.Task);
+            var jsonObject = JsonConvert.DeserializeObject<Dictionary<string, object>>(payload);
+
+            var keys = jsonObject?.Keys.ToList();
+
+            if (keys != null && keys.Any())
+            {
+                _keys = keys;
+            }
+            else
+            {
+                Console.WriteLine("No keys found in the payload.");
+            }
             return _keys;
         }
         catch (Exception e)
@@ -88,43 +88,45 @@ public class MQTTClient
         {
             foreach (var topic in topics)
             {
-                // Each topic is subscribed by name only, so the at-least-once quality of service
-                // in the filters is not passed to the broker.
-                client.SubscribeAsync(topic.Topic);
+                client.SubscribeAsync(topic.Topic, topic.QoS);
             }
-        
-            // This handler is attached on every AfterConnect, so each automatic reconnect adds
-            // another one and a message may then be stored more than once.
-            client.OnMessageReceived += async (s, e) =>
-            {
-                if (e.PublishMessage == null) return;
-                if (e.PublishMessage.Payload == null) return;
-                if (e.PublishMessage.Topic == null) return;
-
-                var message = e.PublishMessage.PayloadAsString;
-                // Round-tripping through Newtonsoft gives BsonDocument.Parse normalized JSON text;
-                // a payload that is not a JSON object makes Parse throw inside this async handler.
-                var stuff = JsonConvert.DeserializeObject(message);
-                var jsonString = JsonConvert.SerializeObject(stuff);
-                BsonDocument bsonDocument = BsonDocument.Parse(jsonString);
-
-                // The database name is the topic text before the first underscore, so
-                // "MP_Energy_Monitoring" goes to database "MP" and "Vib_Temp_Measurements" to
-                // "Vib"; a topic with no underscore uses its whole name.
-                var index = e.PublishMessage.Topic.IndexOf('_');
-                string substringBeforeUnderscore = index >= 0 ? e.PublishMessage.Topic.Substring(0, index) : e.PublishMessage.Topic;
-
-                // The full topic name is the collection, so each topic keeps its own collection
-                // inside its prefix database.
-                string collectionorTopic = e.PublishMessage.Topic;      
-                _dBService.IsDatabaseExist(substringBeforeUnderscore);
-
-                
-                await _dBService.InsertMQTTToDatabase(substringBeforeUnderscore, collectionorTopic, bsonDocument);
-            };
         }
-        
-        
+    }
+
+    // Stores each message; attached once, as the subscriptions are renewed on every reconnect.
+    async void StoreMessageHandler(object? s, OnMessageReceivedEventArgs e)
+    {
+        try
+        {
+            if (e.PublishMessage == null) return;
+            if (e.PublishMessage.Payload == null) return;
+            if (e.PublishMessage.Topic == null) return;
+
+            var message = e.PublishMessage.PayloadAsString;
+            // Round-tripping through Newtonsoft gives BsonDocument.Parse normalized JSON text;
+            // a payload that is not a JSON object throws and is skipped below.
+            var stuff = JsonConvert.DeserializeObject(message);
+            var jsonString = JsonConvert.SerializeObject(stuff);
+            BsonDocument bsonDocument = BsonDocument.Parse(jsonString);
+
+            // The database name is the topic text before the first underscore, so
+            // "MP_Energy_Monitoring" goes to database "MP" and "Vib_Temp_Measurements" to
+            // "Vib"; a topic with no underscore uses its whole name.
+            var index = e.PublishMessage.Topic.IndexOf('_');
+            string substringBeforeUnderscore = index >= 0 ? e.PublishMessage.Topic.Substring(0, index) : e.PublishMessage.Topic;
+
+            // The full topic name is the collection, so each topic keeps its own collection
+            // inside its prefix database.
+            string collectionorTopic = e.PublishMessage.Topic;      
+            _dBService.IsDatabaseExist(substringBeforeUnderscore);
+
+            
+            await _dBService.InsertMQTTToDatabase(substringBeforeUnderscore, collectionorTopic, bsonDocument);
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("Exception: {0}", ex.Message);
+        }
     }
     public async Task ConnectAsync()
     {
@@ -132,6 +134,7 @@ public class MQTTClient
             // The handler is attached before connecting so the topic subscriptions run on the
             // first connect and on every reconnect.
             client.AfterConnect += AfterConnectHandler;
+            client.OnMessageReceived += StoreMessageHandler;
             ConnectResult connectResult = await client.ConnectAsync().ConfigureAwait(true);
         }catch(Exception e){
             Console.WriteLine("Connection failed: {0}", e.Message);    
