@@ -47,7 +47,6 @@ public class Servers : IDisposable
 
 public class MiddlewareTests : IClassFixture<Servers>
 {
-    const string mw = "aria_middleware";
     private readonly Servers _servers;
     private readonly DBService _db = new DBService();
 
@@ -102,14 +101,14 @@ public class MiddlewareTests : IClassFixture<Servers>
     public async Task Users()
     {
         var ann = new User { Username = "ann", Password = "pw" };
-        Assert.True(_db.CreateDatabase(mw, "users", ann));
-        _db.CreateDatabase(mw, "users", new User { Username = "bob", Password = "pw" });
+        Assert.True(_db.CreateDatabase(DBService.middlewareDb, "users", ann));
+        _db.CreateDatabase(DBService.middlewareDb, "users", new User { Username = "bob", Password = "pw" });
         ann.Password = "new";
         Assert.True(_db.UpdateUser(ann));
 
-        Assert.Equal("bob", (await _db.GetDocument(mw, "users", "Password", "pw")).Single().Username);
+        Assert.Equal("bob", (await _db.GetDocument(DBService.middlewareDb, "users", "Password", "pw")).Single().Username);
         var query = new BsonDocument("Username", new BsonDocument("$in", new BsonArray { "ann", "bob" }));
-        Assert.Equal(2, (await _db.GetDocument(mw, "users", query)).Count);
+        Assert.Equal(2, (await _db.GetDocument(DBService.middlewareDb, "users", query)).Count);
         Assert.Equal("ann", (await _db.GetUserAsync(ann.Id.ToString())).Username);
         await Assert.ThrowsAnyAsync<Exception>(() => _db.GetUserAsync(ObjectId.GenerateNewId().ToString()));
         Assert.Equal(ann.Id, (await _db.GetUserAsync("ann", "new"))!.Id);
@@ -130,7 +129,7 @@ public class MiddlewareTests : IClassFixture<Servers>
         acme.Users.Add(new User { Username = "ann" });
         Assert.True(await _db.UpdateCompanyUsersAsync(null, acme));
         Assert.False(await _db.UpdateCompanyUsersAsync(ObjectId.GenerateNewId(), acme));
-        var companies = await All(mw, "companies");
+        var companies = await All(DBService.middlewareDb, "companies");
         Assert.Equal("ann", companies.Single(c => c["Name"] == "Acme")["Users"][0]["Username"]);
         Assert.Empty(companies.Single(c => c["Name"] == "Beta")["Users"].AsBsonArray);
     }

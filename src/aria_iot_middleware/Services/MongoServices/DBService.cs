@@ -9,7 +9,7 @@ namespace aria_iot_middleware.Services.MongoServices
     {
         public static string connectionString = "mongodb://localhost:27017";
         // The middleware's own database, holding the users and companies collections.
-        private const string middlewareDb = "aria_middleware";
+        public const string middlewareDb = "aria_middleware";
         private readonly MongoClient _client;
 
         public DBService() => _client = new MongoClient(connectionString);
