@@ -74,7 +74,7 @@ public class MQTTClient
     
 
     // Function to handle the event
-    void AfterConnectHandler(object? sender, AfterConnectEventArgs eventArgs)
+    async void AfterConnectHandler(object? sender, AfterConnectEventArgs eventArgs)
     {
         
         List<TopicFilter> topics = new()
@@ -88,7 +88,8 @@ public class MQTTClient
         {
             foreach (var topic in topics)
             {
-                client.SubscribeAsync(topic.Topic, topic.QoS);
+                try { await client.SubscribeAsync(topic.Topic, topic.QoS); }
+                catch (Exception e) { Console.WriteLine("Subscribe failed: {0}", e.Message); }
             }
         }
     }
