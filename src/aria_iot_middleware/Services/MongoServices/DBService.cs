@@ -80,7 +80,7 @@ namespace aria_iot_middleware.Services.MongoServices
             return Users.Find(u => u.Id == id).SingleAsync();
         }
 
-        public async Task<User?> GetUserAsync(string username, string passwor) => await Users.Find(u => u.Username == username && u.Password == passwor).FirstOrDefaultAsync();
+        public async Task<User?> GetUserAsync(string username, string password) => await Users.Find(u => u.Username == username && u.Password == password).FirstOrDefaultAsync();
 
         public async Task<List<BsonDocument>> GetDatabasesAsync() => await (await _client.ListDatabasesAsync()).ToListAsync();
 

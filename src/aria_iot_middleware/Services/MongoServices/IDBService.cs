@@ -98,7 +98,7 @@ namespace aria_iot_middleware.Services.MongoServices
         /// credential overload and the id overload are told apart only by parameter count, so
         /// passing one string selects the id lookup.
         /// </summary>
-        Task<User?> GetUserAsync(string username, string passwor);
+        Task<User?> GetUserAsync(string username, string password);
 
         /// <summary>
         /// This is the asynchronous counterpart of RefreshDatabases. Both return databases as
