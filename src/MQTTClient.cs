@@ -2,7 +2,6 @@ using HiveMQtt.MQTT5.Types;
 using HiveMQtt.Client.Options;
 using HiveMQtt.Client;
 using HiveMQtt.Client.Events;
-using HiveMQtt.Client.Results;
 using aria_iot_middleware.Services.MongoServices;
 using MongoDB.Bson;
 using Newtonsoft.Json;
@@ -106,8 +105,8 @@ public class MQTTClient
             var message = e.PublishMessage.PayloadAsString;
             // Round-tripping through Newtonsoft gives BsonDocument.Parse normalized JSON text;
             // a payload that is not a JSON object throws and is skipped below.
-            var stuff = JsonConvert.DeserializeObject(message);
-            var jsonString = JsonConvert.SerializeObject(stuff);
+            var json = JsonConvert.DeserializeObject(message);
+            var jsonString = JsonConvert.SerializeObject(json);
             BsonDocument bsonDocument = BsonDocument.Parse(jsonString);
 
             // The database name is the topic text before the first underscore, so
@@ -118,11 +117,11 @@ public class MQTTClient
 
             // The full topic name is the collection, so each topic keeps its own collection
             // inside its prefix database.
-            string collectionorTopic = e.PublishMessage.Topic;      
+            string collectionOrTopic = e.PublishMessage.Topic;      
             _dBService.IsDatabaseExist(substringBeforeUnderscore);
 
             
-            await _dBService.InsertMQTTToDatabase(substringBeforeUnderscore, collectionorTopic, bsonDocument);
+            await _dBService.InsertMQTTToDatabase(substringBeforeUnderscore, collectionOrTopic, bsonDocument);
         }
         catch (Exception ex)
         {
@@ -136,7 +135,7 @@ public class MQTTClient
             // first connect and on every reconnect.
             client.AfterConnect += AfterConnectHandler;
             client.OnMessageReceived += StoreMessageHandler;
-            ConnectResult connectResult = await client.ConnectAsync().ConfigureAwait(true);
+            await client.ConnectAsync();
         }catch(Exception e){
             Console.WriteLine("Connection failed: {0}", e.Message);    
         }    
