@@ -4,7 +4,6 @@ using HiveMQtt.Client.Options;
 using HiveMQtt.Client;
 using HiveMQtt.Client.Events;
 using HiveMQtt.Client.Results;
-using static System.Net.Mime.MediaTypeNames;
 using Newtonsoft.Json.Linq;
 
 class Program
